@@ -1,5 +1,22 @@
 namespace DesignPatterns
 {
+    public class Message
+    {
+        public Message() { }
+    }
+
+    public class Message<T0> : Message
+    {
+        public T0 Data0 { get; protected set; }
+
+        public Message() : base() { }
+
+        public Message(T0 data0) : base()
+        {
+            this.Data0 = data0;
+        }
+    }
+
     public class Message<T0, T1, T2, T3> : Message
     {
         public T0 Data0 { get; protected set; }

@@ -58,6 +58,8 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
 
         public static int ChunkSize { get { return chunk_size; } set { chunk_size = value; } }
 
+        public static bool Source { get { return device; } set { device = value; } }
+
         public void Init()
         {
             string message = string.Empty;
@@ -180,6 +182,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
             private void Communicate()
             {
                 var stream = client.GetStream();
+                List<byte> packet = new List<byte>();
                 while (connected)
                 {
 
@@ -209,7 +212,13 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
                         {
                             Debug.Log("[ Reading mesh failed ]");
                         }
-                        NetworkDataHandlers.HandleNetworkData(buffer);
+                        // A packet goes out in ChunkSize pieces and ends with the first shorter one
+                        packet.AddRange(buffer);
+                        if (payloadSize < ChunkSize)
+                        {
+                            NetworkDataHandlers.HandleNetworkData(packet.ToArray());
+                            packet.Clear();
+                        }
 
                     }
                 }

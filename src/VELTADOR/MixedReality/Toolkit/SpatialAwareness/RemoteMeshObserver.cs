@@ -68,6 +68,9 @@ namespace VELTADOR.MixedReality.Toolkit.SpatialAwareness
 
             connection = Singleton<TCP_connection>.Instance;
 
+            var profile = (RemoteMeshObserverProfile)ConfigurationProfile;
+            TCP_connection.Source = profile.Source;
+            connection.IP = profile.IP;
         }
 
         /// <summary>

@@ -49,10 +49,13 @@ namespace VELTADOR.MixedReality.Toolkit.SpatialAwareness
         {
             base.ReadProfile();
 
-            _ = ConfigurationProfile;
+            var profile = (RemoteMeshObserverProfile)ConfigurationProfile;
 
             connection = Singleton<TCP_connection>.Instance;
 
+            Source = profile.Source;
+            TCP_connection.Source = Source;
+            connection.IP = profile.IP;
         }
 
         public bool CheckCapability(MixedRealityCapability capability)

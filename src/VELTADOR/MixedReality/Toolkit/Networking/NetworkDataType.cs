@@ -1,0 +1,8 @@
+namespace VELTADOR.MixedReality.Toolkit.Networking
+{
+    public enum NetworkDataType : short
+    {
+        Mesh,
+        String
+    }
+}
