@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Threading;
-using DesignPatterns;
 using TMPro;
 using UnityEngine;
 using VELTADOR.MixedReality.Toolkit.Networking;

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using TMPro;
 using Microsoft.MixedReality.Toolkit.SpatialAwareness;
 using DesignPatterns;
+using DataStructures;
 using System.Collections.Generic;
 using System;
 using System.Linq;
@@ -259,7 +260,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
             public string Port { get; set; }
             private bool connected = false, sending = false;
             private byte[] lastPacket;
-            private Queue<byte[]> packets = new Queue<byte[]>();
+            private LockFreeQueue<byte[]> packets = new LockFreeQueue<byte[]>();
 
             public void Connect()
             {
@@ -298,9 +299,9 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
                 var stream = client.GetStream();
                 while (connected)
                 {
-                    if (packets.Count > 0)
+                    byte[] values;
+                    if (packets.Dequeue(out values))
                     {
-                        var values = packets.Dequeue();
 
                         lastPacket = BitConverter.GetBytes(values.Length);
 
