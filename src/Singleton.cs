@@ -26,7 +26,7 @@ public class Singleton<T> : MonoBehaviour where T : Component
 
     public virtual void Awake()
     {
-        if (instance == null)
+        if (instance == null || instance == this as T)
         {
             instance = this as T;
             DontDestroyOnLoad(gameObject);

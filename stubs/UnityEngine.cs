@@ -36,7 +36,11 @@ namespace UnityEngine
         {
             lock (live)
             {
-                if (target is GameObject gameObject) live.Remove(gameObject);
+                if (target is GameObject gameObject)
+                {
+                    live.Remove(gameObject);
+                    gameObject.transform.SetParent(null, false);
+                }
                 if (target is Component component) component.gameObject.components.Remove(component);
             }
         }
@@ -115,6 +119,7 @@ namespace UnityEngine
 
         public Vector3 position { get; set; }
         public Transform parent { get; private set; }
+        public int childCount => children.Count;
 
         public Transform GetChild(int index)
         {
@@ -186,12 +191,20 @@ namespace UnityEngine
             QuitRequested = true;
         }
 
-        // For the host: one frame.
+        // For the host: one frame. As in the engine, an exception in a script's Update goes to the log and the
+        // frame goes on.
         public static void RunFrame()
         {
             foreach (var component in Object.LiveComponents())
             {
-                if (component.gameObject.activeSelf) Object.SendMessage(component, "Update");
+                try
+                {
+                    if (component.gameObject.activeSelf) Object.SendMessage(component, "Update");
+                }
+                catch (TargetInvocationException e)
+                {
+                    Debug.Log(e.InnerException);
+                }
             }
         }
     }

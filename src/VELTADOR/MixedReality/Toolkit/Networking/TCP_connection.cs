@@ -21,6 +21,8 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
         private TCP_input_port input_port;
         private TCP_output_port output_port;
         private bool connected;
+        // Packets come in on socket threads; Update hands them on in the main thread, where meshes may be made
+        private static LockFreeQueue<byte[]> received = new LockFreeQueue<byte[]>();
         [SerializeField] public TextMeshProUGUI IP_UI;
 
         public static int chunk_size = 1024;
@@ -32,9 +34,19 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
             IP_UI.text = "IP: " + IP;
         }
 
-        private void Awake()
+        public override void Awake()
         {
+            base.Awake();
             Singleton<Messenger>.Instance.AddListener<IPchangedMessage>(SetIP);
+        }
+
+        private void Update()
+        {
+            byte[] packet;
+            while (received.Dequeue(out packet))
+            {
+                NetworkDataHandlers.HandleNetworkData(packet);
+            }
         }
         public string IP
         {
@@ -151,7 +163,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
 
             public void Connect()
             {
-                _ = ConnectAsync();
+                _ = ConnectAsync().ContinueWith(task => Singleton<Messenger>.Instance.Broadcast(new ConsoleMessage("[ ERROR ]:" + "\n" + task.Exception.InnerException.Message)), TaskContinuationOptions.OnlyOnFaulted);
             }
             private async Task ConnectAsync()
             {
@@ -206,18 +218,24 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
                         int i = 0;
                         while (i != payloadSize)
                         {
-                            i += stream.Read(buffer, i, payloadSize - i);
+                            int read = stream.Read(buffer, i, payloadSize - i);
+                            if (read == 0)
+                                break;
+                            i += read;
                         }
 
                         if (i != payloadSize)
                         {
                             Debug.Log("[ Reading mesh failed ]");
+                            connected = false;
+                            client.Close();
+                            break;
                         }
                         // A packet goes out in ChunkSize pieces and ends with the first shorter one
                         packet.AddRange(buffer);
                         if (payloadSize < ChunkSize)
                         {
-                            NetworkDataHandlers.HandleNetworkData(packet.ToArray());
+                            received.Enqueue(packet.ToArray());
                             packet.Clear();
                         }
 
@@ -246,7 +264,14 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
             private int ReadInt(System.IO.Stream stream)
             {
                 byte[] buffer = new byte[4];
-                stream.Read(buffer, 0, 4);
+                int i = 0;
+                while (i != 4)
+                {
+                    int read = stream.Read(buffer, i, 4 - i);
+                    if (read == 0)
+                        return -1;
+                    i += read;
+                }
 
                 return BitConverter.ToInt32(buffer, 0);
             }
@@ -264,7 +289,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
 
             public void Connect()
             {
-                _ = ConnectAsync();
+                _ = ConnectAsync().ContinueWith(task => Singleton<Messenger>.Instance.Broadcast(new ConsoleMessage("[ ERROR ]:" + "\n" + task.Exception.InnerException.Message)), TaskContinuationOptions.OnlyOnFaulted);
             }
 
             public async Task ConnectAsync()

@@ -78,6 +78,7 @@ namespace VELTADOR.MixedReality.Toolkit.SpatialAwareness
 
             if (replaced)
             {
+                UnityEngine.Object.Destroy(meshes[Id].Filter.gameObject);
                 meshes[Id] = observedMesh;
                 meshEventData.Initialize(this, Id, observedMesh);
                 SpatialAwarenessSystem?.HandleEvent(meshEventData, OnMeshUpdated);
