@@ -187,7 +187,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
                     tcp_listener = new TcpListener(IPAddress.Any, int.Parse(Port));
                     tcp_listener.Start();
                     Singleton<Messenger>.Instance.Broadcast(new ConsoleMessage("\t[ SERVER INPUT PORT LISTENING: " + Port + " ]"));
-                    var task = tcp_listener.BeginAcceptTcpClient(OnClientConnect, this);
+                    tcp_listener.BeginAcceptTcpClient(OnClientConnect, this);
                    
                 }
             }
@@ -315,7 +315,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
                     tcp_listener = new TcpListener(IPAddress.Any, int.Parse(Port));
                     tcp_listener.Start();
                     Singleton<Messenger>.Instance.Broadcast(new ConsoleMessage("\t[ SERVER OUTPUT PORT LISTENING: " + Port + " ]"));
-                    var task = tcp_listener.BeginAcceptTcpClient(OnClientConnect, this);
+                    tcp_listener.BeginAcceptTcpClient(OnClientConnect, this);
                 }
             }
 
@@ -365,8 +365,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
 
                     for (int i = 0; i < chunks; i++)
                     {
-                        var temp = buffer.ToList().GetRange(i * ChunkSize, ChunkSize).ToArray();
-                        packets.Enqueue(temp);
+                        packets.Enqueue(buffer.ToList().GetRange(i * ChunkSize, ChunkSize).ToArray());
                     }
 
                     packets.Enqueue(buffer.ToList().GetRange(chunks * ChunkSize, remainder).ToArray());
