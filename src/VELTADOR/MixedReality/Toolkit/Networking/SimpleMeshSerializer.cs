@@ -147,7 +147,7 @@ public static class SimpleMeshSerializer
             foreach (Vector3 vertex in vertices)
             {
                 writer.Write(vertex.x);
-                    writer.Write(vertex.y);
+                writer.Write(vertex.y);
                 writer.Write(vertex.z);
             }
         }
