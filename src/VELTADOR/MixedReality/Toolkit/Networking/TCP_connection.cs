@@ -380,7 +380,7 @@ namespace VELTADOR.MixedReality.Toolkit.Networking
         }
         public class NetworkDataHandlers
         {
-            public delegate void MeshCallback(Mesh meshes, int Id);
+            public delegate void MeshCallback(Mesh mesh, int Id);
 
             delegate void Handler(byte[] data);
 

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace VELTADOR.MixedReality.Toolkit.SpatialAwareness
 {
     /// <summary>
-    /// Profile settings for the Remote Thing Spatial Awareness Mesh Observer.
+    /// Profile settings for the Remote Source and Remote Target Spatial Awareness Mesh Observers.
     /// </summary>
     [CreateAssetMenu(menuName = "VELTADOR/Profiles/Remote Mesh Observer Profile", fileName = "RemoteMeshObserverProfile", order = 1)]
     public class RemoteMeshObserverProfile : MixedRealitySpatialAwarenessMeshObserverProfile
